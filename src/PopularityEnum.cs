@@ -1,0 +1,8 @@
+namespace Collapse
+{
+    public enum PopularityEnum
+    {
+        Like,
+        Dislike
+    }
+}
