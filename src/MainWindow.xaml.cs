@@ -44,6 +44,7 @@ namespace Collapse
         private bool _isPlaying;
         private long _gameScore;
         private TimeSpan _gameTime;
+        private DateTime _lastTick;
 
         private bool _aboutView;
 
@@ -61,8 +62,8 @@ namespace Collapse
         public MainWindow()
         {
             _gameTime = new TimeSpan();
-            // Each tick adds 10 ms instead of measuring elapsed time. If ticks arrive late,
-            // GameTime drifts from wall-clock time.
+            // Each tick adds the time that really passed since the last one, so late ticks do
+            // not make GameTime fall behind the clock.
             _timer = new DispatcherTimer {Interval = TimeSpan.FromMilliseconds(10)};
             _timer.Tick += Timer_Tick;
 
@@ -95,7 +96,9 @@ namespace Collapse
 
         private void Timer_Tick(object sender, EventArgs e)
         {
-            GameTime = GameTime.Add(TimeSpan.FromMilliseconds(10));
+            var now = DateTime.UtcNow;
+            GameTime = GameTime.Add(now - _lastTick);
+            _lastTick = now;
         }
 
         private void MainWindow_OnLoaded(object sender, RoutedEventArgs e)
@@ -295,6 +298,7 @@ namespace Collapse
                         {
                             if (!_timer.IsEnabled)
                             {
+                                _lastTick = DateTime.UtcNow;
                                 _timer.Start();
                                 IsPlaying = true;
                             }
@@ -386,11 +390,11 @@ namespace Collapse
                 panel.Children.Add(panelV);
             }
 
-            // random.Next(5) is evaluated again on every loop test, so the count of Colorful
-            // blocks is not a single uniform draw; the indices assume a full Col by Row grid,
-            // which holds here because gameSave is null.
+            // The count of Colorful blocks is drawn once, 0 to 4; the indices assume a full Col
+            // by Row grid, which holds here because gameSave is null.
+            var colorfulCount = random.Next(5);
             if (gameSave == null && includeColorfulBlock)
-                for (var i = 0; i < random.Next(5); i++)
+                for (var i = 0; i < colorfulCount; i++)
                     _tiles[random.Next(Col)][random.Next(Row)].Element.Tag = BlockType.Colorful;
 
             RandomlyChangeGameBackground();
@@ -803,13 +807,12 @@ namespace Collapse
                     new Uri("pack://application:,,,/Resources/bg-music.mp3"));
             }
 
-            // This toggles the music. BackgroundMusicOn still holds the old value here, so "on"
-            // means the music should stop. On load the toggle is inverted the same way, so the
-            // saved setting needs to read off for the music to start.
+            // The Music toggle writes its new state to BackgroundMusicOn before this runs, and on
+            // load the setting holds the saved state, so "on" means the music should play.
             if (Settings.Default.BackgroundMusicOn)
-                _musicPlayer.Stop();
-            else
                 _musicPlayer.Play();
+            else
+                _musicPlayer.Stop();
         }
 
         public void StopBackgroundMusic()
