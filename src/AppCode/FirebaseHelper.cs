@@ -1,6 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Security;
+using Collapse.Properties;
 using FireSharp.Config;
 using FireSharp.Serialization.ServiceStack;
 using RestSharp.Serializers;
@@ -9,7 +10,7 @@ namespace Collapse.AppCode
 {
     public static class FirebaseHelper
     {
-        public const string DatabaseUrl = "https://game-database.example/";
+        public static string DatabaseUrl => Settings.Default.DatabaseUrl;
 
         public static readonly SecureString Token = new SecureString();
 

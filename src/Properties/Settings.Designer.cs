@@ -334,5 +334,14 @@ namespace Collapse.Properties {
                 this["Record8Time"] = value;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://game-database.example/")]
+        public string DatabaseUrl {
+            get {
+                return ((string)(this["DatabaseUrl"]));
+            }
+        }
     }
 }
