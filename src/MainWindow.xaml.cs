@@ -459,17 +459,19 @@ namespace Collapse
         /// <summary>
         /// Only neighbours to the right and above are compared, which covers every adjacent pair
         /// once. The bounds check on j for column i+1 is needed because columns can have different
-        /// heights after collapsing.
+        /// heights after collapsing. A Colorful tile matches any type, so a pair that holds one is
+        /// a move.
         /// </summary>
         private bool GameIsEnd()
         {
             for (var i = 0; i < _tiles.Count; i++)
                 for (var j = 0; j < _tiles[i].Count; j++)
                 {
-                    if (j < _tiles[i].Count - 1 && _tiles[i][j].Element.Tag.Equals(_tiles[i][j + 1].Element.Tag))
+                    var colorful = _tiles[i][j].Element.Tag.Equals(BlockType.Colorful);
+                    if (j < _tiles[i].Count - 1 && (colorful || _tiles[i][j + 1].Element.Tag.Equals(BlockType.Colorful) || _tiles[i][j].Element.Tag.Equals(_tiles[i][j + 1].Element.Tag)))
                         return false;
 
-                    if (i < _tiles.Count - 1 && j < _tiles[i + 1].Count && _tiles[i][j].Element.Tag.Equals(_tiles[i + 1][j].Element.Tag))
+                    if (i < _tiles.Count - 1 && j < _tiles[i + 1].Count && (colorful || _tiles[i + 1][j].Element.Tag.Equals(BlockType.Colorful) || _tiles[i][j].Element.Tag.Equals(_tiles[i + 1][j].Element.Tag)))
                         return false;
                 }
 
