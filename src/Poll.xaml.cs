@@ -44,6 +44,14 @@ namespace Collapse
             var taskPopularity = firebase.GetTaskAsync("Popularity");
             taskPopularity.GetAwaiter().OnCompleted(() =>
             {
+                // When the vote can't be fetched, the hidden game still closes, unrated, so the
+                // poll is asked again next time.
+                if (taskPopularity.IsFaulted)
+                {
+                    Application.Current.Shutdown();
+                    return;
+                }
+
                 var popularity = taskPopularity.Result.ResultAs<Popularity>();
                 switch (value)
                 {
@@ -58,7 +66,8 @@ namespace Collapse
                 var taskResponse = firebase.UpdateTaskAsync("Popularity", popularity);
                 taskResponse.GetAwaiter().OnCompleted(() =>
                 {
-                    Settings.Default.Rated = true;
+                    // A vote that could not be sent leaves the game unrated.
+                    Settings.Default.Rated = !taskResponse.IsFaulted;
                     Application.Current.Shutdown();
                 });
             });
