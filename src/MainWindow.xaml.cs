@@ -123,8 +123,8 @@ namespace Collapse
             {
                 Settings.Default.Save();
                 UnRegisterNotifications();
-                // A game is saved on exit only when a real game has started. About boards and
-                // untouched boards are not saved.
+                // A game is saved on exit only when a real game has started or was restored. About
+                // boards and untouched new boards are not saved.
                 if (!_aboutView && IsPlaying)
                     SaveGame();
             }
@@ -246,6 +246,9 @@ namespace Collapse
             _power = PowerType.None;
             GameScore = gameSave != null ? gameSave.GameScore : 0;
             GameTime = gameSave != null ? gameSave.GameTime : new TimeSpan();
+            // LoadGame deleted the save, so a restored game counts as started and is saved again on
+            // exit even if no tile is clicked.
+            IsPlaying = gameSave != null;
 
             Board.Children.Clear();
             pgUndo.Children.Clear();
