@@ -134,7 +134,7 @@ namespace Collapse
                     }
                 }
 
-                records.Sort((a, b) => b.Score == a.Score ? b.Time.CompareTo(a.Time) : b.Score.CompareTo(a.Score));
+                records.Sort((a, b) => b.Score == a.Score ? a.Time.CompareTo(b.Time) : b.Score.CompareTo(a.Score));
                 Records = new ObservableCollection<Record>(records);
 
                 if (!score.HasValue || !time.HasValue)
@@ -142,7 +142,7 @@ namespace Collapse
 
                 var record =
                     records.OrderBy(r => r.Score)
-                        .ThenBy(r => r.Time)
+                        .ThenByDescending(r => r.Time)
                         .FirstOrDefault(
                             r =>
                                 r.Score < score.Value ||
