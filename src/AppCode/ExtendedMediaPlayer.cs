@@ -69,10 +69,12 @@ namespace Collapse.AppCode
                         return null;
                     }
 
-                    var stream = resourceInfo.Stream;
-                    var file = File.Create(temp);
-                    stream.CopyTo(file);
-                    file.Close();
+                    using (var stream = resourceInfo.Stream)
+                    {
+                        var file = File.Create(temp);
+                        stream.CopyTo(file);
+                        file.Close();
+                    }
                 }
 
                 return new Uri(temp, UriKind.Absolute);
