@@ -478,6 +478,10 @@ namespace Collapse
                         return false;
                 }
 
+            // An empty board leaves no tile to use a power on, so the game ends and earns its bonus.
+            if (_tiles.Count == 0)
+                return true;
+
             // With no pair left, the game still continues while any wizard, bomb or magic powder
             // is held; Undo buttons alone do not keep it going.
             return
