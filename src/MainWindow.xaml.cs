@@ -755,7 +755,7 @@ namespace Collapse
 
         private void InitCommands()
         {
-            ExitCommand = new RelayCommand(() => Application.Current.Shutdown());
+            ExitCommand = new RelayCommand(Close);
             AboutCommand = new RelayCommand(About);
             FullScreenCommand = new RelayCommand(ExecuteFullScreen);
             PlayBackgroundMusicCommand = new RelayCommand(ExecutePlayBackgroundMusic);
