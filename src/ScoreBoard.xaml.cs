@@ -105,9 +105,9 @@ namespace Collapse
             return new Task<int>(() =>
             {
                 var records = new List<Record>();
-                if (AppCode.FirebaseHelper.IsConnectedToInternet())
+                if (FirebaseHelper.IsConnectedToInternet())
                 {
-                    var firebase = new FirebaseClient(AppCode.FirebaseHelper.GetConfig());
+                    var firebase = new FirebaseClient(FirebaseHelper.GetConfig());
 
                     try
                     {
@@ -164,11 +164,11 @@ namespace Collapse
                     Time = (long) _time.TotalMilliseconds
                 };
 
-                if (AppCode.FirebaseHelper.IsConnectedToInternet())
+                if (FirebaseHelper.IsConnectedToInternet())
                 {
-                    var firebase = new FirebaseClient(AppCode.FirebaseHelper.GetConfig());
+                    var firebase = new FirebaseClient(FirebaseHelper.GetConfig());
 
-                    var taskPostResponse = firebase.UpdateTaskAsync("Records/" + record.Id, record);
+                    firebase.UpdateTaskAsync("Records/" + record.Id, record);
                 }
                 else
                 {
