@@ -853,7 +853,7 @@ namespace Collapse
         {
             try
             {
-                var gameSave = new GameSave { GameScore = GameScore, GameTime = GameTime, Tiles = new Nullable<BlockType>[Col, Row] };
+                var gameSave = new GameSave { GameScore = GameScore, GameTime = GameTime, Tiles = new BlockType?[Col, Row] };
                 // Columns already cleared are absent from _tiles, so the save is packed to the
                 // left and cells past the end of a column stay null.
                 for (var i = 0; i < _tiles.Count; i++)
@@ -905,7 +905,7 @@ namespace Collapse
                     {
                         GameScore = reader.ReadInt64(),
                         GameTime = new TimeSpan(reader.ReadInt64()),
-                        Tiles = new Nullable<BlockType>[Col, Row]
+                        Tiles = new BlockType?[Col, Row]
                     };
                     for (var i = 0; i < Col; i++)
                         for (var j = 0; j < Row; j++)
