@@ -33,7 +33,7 @@ namespace Collapse
 
         #region Member
 
-        private bool handleClosing = true;
+        private bool _handleClosing = true;
         private List<List<Tile>> _tiles;
         private BlockType[] _blockTypes;
 
@@ -111,11 +111,11 @@ namespace Collapse
         {
             // The first close is cancelled once to show the rating poll, but only when the user
             // has not rated and is online. The second close then goes through because
-            // handleClosing is false.
-            if (!Settings.Default.Rated && handleClosing && FirebaseHelper.IsConnectedToInternet())
+            // _handleClosing is false.
+            if (!Settings.Default.Rated && _handleClosing && FirebaseHelper.IsConnectedToInternet())
             {
                 e.Cancel = true;
-                handleClosing = false;
+                _handleClosing = false;
                 scoreBoard.Hide();
                 poll.Visibility = Visibility.Visible;
             }
