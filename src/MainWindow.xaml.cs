@@ -594,8 +594,8 @@ namespace Collapse
             // i-- keeps the loop from skipping the column that shifts into the removed slot.
             for (var i = 0; i < _tiles.Count; i++)
             {
-                var col = _tiles[i].Where(t => t.IsCollapsed).ToList();
-                foreach (var c in col)
+                var collapsedTiles = _tiles[i].Where(t => t.IsCollapsed).ToList();
+                foreach (var c in collapsedTiles)
                     _tiles[i].Remove(c);
 
                 if (_tiles[i].Count != 0) continue;
