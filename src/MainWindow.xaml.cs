@@ -779,8 +779,8 @@ namespace Collapse
             for (var i = 0; i < Col; i++)
                 for (var j = 0; j < Row; j++)
                 {
-                    // The DataContext is set to Collapsed, presumably for the "Tile" template to
-                    // hide the block face. The crop takes the mirrored slice so that, after the
+                    // The DataContext is set to Collapsed so that the "Tile" template hides the
+                    // block face. The crop takes the mirrored slice so that, after the
                     // 180 degree rotation, the tiles form the upright image.
                     _tiles[i][j].Element.DataContext = Visibility.Collapsed;
                     _tiles[i][j].Element.Background = new ImageBrush(new CroppedBitmap(image, new Int32Rect((int) ((Col - i - 1)*bw), (int) ((Row - j - 1)*bh), (int) bw, (int) bh)));
